@@ -82,7 +82,10 @@ sealed partial class MainWindow : Form
         root.Controls.Add(Row(connect, disconnect));
         root.Controls.Add(Label($"Версия {typeof(MainWindow).Assembly.GetName().Version?.ToString(3)} · Windows x64", 9, Muted));
 
-        code.PlaceholderText = "Код из 6 символов";
+        code.HandleCreated += (_, _) =>
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(code.Handle, 0x1501, (IntPtr)1, "Код из 6 символов");
+        };
         code.CharacterCasing = CharacterCasing.Upper;
         code.TextChanged += (_, _) => UpdateControls();
         code.KeyDown += (_, e) =>
@@ -262,6 +265,9 @@ sealed partial class MainWindow : Form
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Win32Exception) { message.Text = "Windows не смогла открыть браузер."; }
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
 
     private static Label Label(string text, int size, Color color, int width = 0, FontStyle style = FontStyle.Regular) => new()
     {

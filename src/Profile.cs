@@ -1,4 +1,3 @@
-using static System.Convert;
 using System.Security.Cryptography;
 
 namespace Taltedex;
@@ -6,5 +5,5 @@ namespace Taltedex;
 internal sealed record Profile(string Hwid, Guid? Device = null, string? Subscription = null)
 {
     internal static Profile Create() =>
-        new(ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant());
+        new(Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant());
 }

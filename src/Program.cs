@@ -30,7 +30,8 @@ internal static class Program
                 MessageBox.Show("Приложение уже открыто.", Title);
                 return;
             }
-            ApplicationConfiguration.Initialize();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainWindow());
         }
     }

@@ -41,7 +41,7 @@ sealed class AccountApi : IDisposable {
             new Uri(tenant.ApiBase+"/api/apk/link-code"), tenant, hwid);
         request.Content=System.Net.Http.Json.JsonContent.Create(new { code, hwid });
         var (status,body)=await SendAsync(request,token);
-        if (status==System.Net.HttpStatusCode.TooManyRequests)
+        if (status==(System.Net.HttpStatusCode)429)
             throw new UserError("Слишком много попыток. Попробуйте позже.");
         using var document=ReadJson(body);
         var data=document.RootElement;
@@ -69,7 +69,7 @@ sealed class AccountApi : IDisposable {
             throw new UserError("Сервер проекта вернул неизвестный статус устройства.");
         if (!linked.GetBoolean()) return new Account(false,null,null,false,null,null);
         double? remaining=data.TryGetProperty("remaining_gb",out var gb) && gb.ValueKind==JsonValueKind.Number
-            && gb.TryGetDouble(out var left) && double.IsFinite(left) ? Math.Max(0,left) : null;
+            && gb.TryGetDouble(out var left) && !double.IsNaN(left) && !double.IsInfinity(left) ? Math.Max(0,left) : null;
         return new Account(true,DeviceId(data),tenant.ValidateSubscription(Field(data,"sub_url")),
             data.TryGetProperty("sub_url",out var subscription) && subscription.ValueKind!=
                 JsonValueKind.Null,remaining,Field(data,"expires_at"));
@@ -105,7 +105,7 @@ sealed class AccountApi : IDisposable {
             HttpCompletionOption.ResponseHeadersRead,deadline.Token);
         if ((response.Content.Headers.ContentLength ?? 0)>MaxBody)
             throw new UserError("Ответ сервера слишком большой.");
-        await using var stream=await response.Content.ReadAsStreamAsync(deadline.Token);
+        using var stream=await response.Content.ReadAsStreamAsync(deadline.Token);
         using var result=new MemoryStream();
         var buffer=new byte[8192]; int read;
         while ((read=await stream.ReadAsync(buffer,deadline.Token))>0) {
