@@ -48,10 +48,10 @@ sealed class AccountApi : IDisposable {
         if (status!=System.Net.HttpStatusCode.OK || !IsTrue(data,"ok") ||
             !data.TryGetProperty("owner_user_id",out var owner) ||
             owner.ValueKind!=JsonValueKind.Number || !owner.TryGetInt64(out var ownerId) || ownerId<=0) {
-            var code2=Field(data,"error");
-            throw new UserError(status==System.Net.HttpStatusCode.BadRequest && code2=="bad_code"
+            var error=Field(data,"error");
+            throw new UserError(status==System.Net.HttpStatusCode.BadRequest && error=="bad_code"
                 ? "Проверьте код из шести букв и цифр."
-                : status==System.Net.HttpStatusCode.NotFound && code2=="code_not_found"
+                : status==System.Net.HttpStatusCode.NotFound && error=="code_not_found"
                 ? "Код не подошёл или истёк. Проверьте проект и получите новый код."
                 : "Сервер не подтвердил вход. Обновите статус перед повторной попыткой.");
         }

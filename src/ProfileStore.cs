@@ -17,16 +17,16 @@ internal sealed class ProfileStore
         var path = Path.Combine(root, $"{tenant.Id}.dat");
         if (File.Exists(path))
         {
-            var encrypted = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(tenant),
+            var serialised = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(tenant),
                 DataProtectionScope.CurrentUser);
             try
             {
-                var loaded = JsonSerializer.Deserialize<Profile>(encrypted);
+                var loaded = JsonSerializer.Deserialize<Profile>(serialised);
                 if (loaded is not null && Regex.IsMatch(loaded.Hwid, "^[0-9a-f]{16}$"))
                     return loaded;
                 throw new UserError("Не удалось прочитать сохранённый профиль проекта.");
             }
-            finally { CryptographicOperations.ZeroMemory(encrypted); }
+            finally { CryptographicOperations.ZeroMemory(serialised); }
         }
         var created = Profile.Create();
         Save(tenant, created);
