@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Taltedex;
 
-internal sealed record Tenant(string Id, string Name, string Api, string Subscription,
+internal sealed record Tenant(string Id, string Name, string ApiBase, string Subscription,
     string Bot, string Cabinet, params string[] SubscriptionAliases)
 {
     internal static readonly Tenant[] All =
@@ -14,8 +14,6 @@ internal sealed record Tenant(string Id, string Name, string Api, string Subscri
         new("selritia", "Берёзка", "https://vpn-three.example", "vpn.vpn-three.example", "vpn_three_example_bot",
             "https://vpn-three.example/my/add-device", "sub.vpn-three.example"),
     ];
-
-    internal string ApiBase => Api;
 
     internal Uri? ValidateSubscription(string? value)
     {

@@ -19,7 +19,7 @@ void Issue(Tenant tenant)
     Console.WriteLine($"Код входа для проекта {tenant.Name} ({tenant.Id}): {code}");
 }
 
-Tenant? Project(HttpRequest request) => Tenant.All.FirstOrDefault(tenant => new Uri(tenant.Api).Host == request.Host.Host
+Tenant? Project(HttpRequest request) => Tenant.All.FirstOrDefault(tenant => new Uri(tenant.ApiBase).Host == request.Host.Host
     || tenant.Subscription == request.Host.Host || tenant.SubscriptionAliases.Contains(request.Host.Host));
 
 foreach (var tenant in Tenant.All)
