@@ -24,10 +24,9 @@ internal sealed record Tenant(string Id, string Name, string ApiBase, string Sub
             || url.IdnHost != Subscription && !SubscriptionAliases.Contains(url.IdnHost))
             return null;
         var path = url.AbsolutePath;
-        var normalized = $"https://{Subscription}{path}";
         if (!Regex.IsMatch(path, "^/sub[23]/[A-Za-z0-9_-]{1,128}$", RegexOptions.CultureInvariant))
             return null;
-        return new Uri(normalized);
+        return new Uri($"https://{Subscription}{path}");
     }
 
     public override string ToString() => Name;
