@@ -49,7 +49,7 @@ sealed partial class MainWindow : Form
 
     internal MainWindow()
     {
-        Text = "Taltedex";
+        Text = Program.Title;
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(630, 565);
         MinimumSize = new Size(620, 520);
@@ -209,7 +209,7 @@ sealed partial class MainWindow : Form
 
     private async Task SignOutAsync()
     {
-        if (MessageBox.Show(this, "Выйти из выбранного проекта на этом ПК? Управление старым устройством доступно в кабинете.", "Taltedex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, "Выйти из выбранного проекта на этом ПК? Управление старым устройством доступно в кабинете.", Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         await DisconnectAsync();
         var empty = Profile.Create();
         store.Save(tenant!, empty);
